@@ -501,4 +501,208 @@ public class Crypto
             public List<singleSheet> tab { get => _tab; set => _tab = value; }
         }
     }
+
+    public class CallSoe
+    {
+        public class ErroreCorrente
+        {
+            public bool isError;
+            public string errMessage = "";
+            public string errNumber = "";
+            public string nomeFile = "";
+        }
+
+        public class FileInput
+        {
+            public ServiceFile.excelFile objData { get; set; }
+            public string nameFile { get; set; }
+        }
+
+        public class JsonInput
+        {
+            public List<FileInput> files { get; set; }
+            public bool isCSV { get; set; }
+            public string directDownload { get; set; } = "";
+            public string nameZip { get; set; } = "";
+            public string url { get; set; }
+            public string parameters { get; set; }
+        }
+
+        private static readonly object lockLog = new object();
+        public static ErroreCorrente gestioneErrori = new ErroreCorrente();
+        public static JsonInput jsonInput;
+
+        /// <summary>
+        /// The folder from the appSettings key percorsoSalva; a relative path is taken from the
+        /// web application folder.
+        /// </summary>
+        public static string percorsoSalva
+        {
+            get
+            {
+                string percorso = Path.Combine(HttpRuntime.AppDomainAppPath ?? "", ConfigurationManager.AppSettings["percorsoSalva"]);
+                if (!percorso.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    percorso += Path.DirectorySeparatorChar;
+                Directory.CreateDirectory(percorso);
+                return percorso;
+            }
+        }
+
+        public static void ScriviSuFile(string message)
+        {
+            try
+            {
+                lock (lockLog)
+                {
+                    File.AppendAllText(percorsoSalva + "ServiceEsri.log", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + message + Environment.NewLine);
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public static string getValidFile(string name)
+        {
+            foreach (char c in Path.GetInvalidFileNameChars().Union("\\/:*?\"<>|"))
+                name = name.Replace(c, '_');
+            return name;
+        }
+
+        public static string saveFile(byte[] contenuto, string name)
+        {
+            string nomeFile = Guid.NewGuid().ToString("N") + "_" + getValidFile(name);
+            File.WriteAllBytes(percorsoSalva + nomeFile, contenuto);
+            return nomeFile;
+        }
+
+        public static byte[] getFile(string nomeFile)
+        {
+            return File.ReadAllBytes(percorsoSalva + getValidFile(nomeFile));
+        }
+
+        public static byte[] archive(ServiceFile.filesArrived filesArrived)
+        {
+            using (MemoryStream ms = new MemoryStream())
+            {
+                using (ZipOutputStream zip = new ZipOutputStream(ms))
+                {
+                    foreach (ServiceFile.FilesToZip file in filesArrived.files)
+                    {
+                        byte[] contenuto = file.contenutoByte ?? Encoding.UTF8.GetBytes(HttpUtility.UrlDecode(file.content ?? ""));
+                        zip.PutNextEntry(new ZipEntry(HttpUtility.UrlDecode(file.fileName)) { DateTime = DateTime.Now, Size = contenuto.Length });
+                        zip.Write(contenuto, 0, contenuto.Length);
+                        zip.CloseEntry();
+                    }
+                }
+                return ms.ToArray();
+            }
+        }
+
+        public static ServiceFile.FilesToZip CreateSheetFromDati(ServiceFile.excelFile objData, string nameFile, bool isCSV, string nomeFile)
+        {
+            ServiceFile.FilesToZip ftz = new ServiceFile.FilesToZip();
+            ftz.fileName = nameFile;
+            try
+            {
+                ExcelPackage package = new ExcelPackage();
+                ftz.excelP = package;
+                foreach (ServiceFile.singleSheet sheet in objData.tab)
+                {
+                    ExcelWorksheet ws = package.Workbook.Worksheets.Add(sheet.tabName);
+                    for (int i = 0; i < (sheet.rows ?? new List<ServiceFile.singleRow>()).Count; i++)
+                    {
+                        ServiceFile.singleRow row = sheet.rows[i];
+                        applicaStile(ws.Row(i + 1).Style, row.myStyle);
+                        foreach (ServiceFile.singleCell cell in row.cells ?? new List<ServiceFile.singleCell>())
+                        {
+                            if (!ExcelCellBase.IsValidCellAddress(cell.index))
+                                throw new ArgumentException("Indice non valido-->" + cell.index);
+                            ws.Cells[cell.index].Value = cell.value;
+                            applicaStile(ws.Cells[cell.index].Style, cell.myStyle);
+                        }
+                        foreach (ServiceFile.singleCell range in row.rangeCells ?? new List<ServiceFile.singleCell>())
+                        {
+                            if (!ExcelCellBase.IsValidAddress(range.index))
+                                throw new ArgumentException("Indice non valido-->" + range.index);
+                            ws.Cells[range.index].Merge = true;
+                            ws.Cells[range.index].Value = range.value;
+                            applicaStile(ws.Cells[range.index].Style, range.myStyle);
+                        }
+                    }
+                }
+                if (isCSV)
+                    ftz.contenutoByte = ExcelFunction.Process(package.Workbook.Worksheets[1], nomeFile);
+                else
+                    ftz.contenutoByte = package.GetAsByteArray();
+            }
+            catch (Exception err)
+            {
+                ScriviSuFile("Errore=" + err.Message + "-->" + err.StackTrace);
+                gestioneErrori.isError = true;
+                gestioneErrori.errMessage = err.Message;
+                gestioneErrori.errNumber = "na";
+            }
+            return ftz;
+        }
+
+        private static void applicaStile(ExcelStyle style, ServiceFile.styleExcel myStyle)
+        {
+            if (myStyle == null)
+                return;
+            if (!string.IsNullOrEmpty(myStyle.FontName))
+                style.Font.Name = myStyle.FontName;
+            if (!string.IsNullOrEmpty(myStyle.FontSize))
+                style.Font.Size = float.Parse(myStyle.FontSize, System.Globalization.CultureInfo.InvariantCulture);
+            if (!string.IsNullOrEmpty(myStyle.FontStyle))
+            {
+                ServiceFile.FontStyleE fontStyle = (ServiceFile.FontStyleE)Enum.Parse(typeof(ServiceFile.FontStyleE), myStyle.FontStyle, true);
+                style.Font.Bold = fontStyle.HasFlag(ServiceFile.FontStyleE.Bold);
+                style.Font.Italic = fontStyle.HasFlag(ServiceFile.FontStyleE.Italic);
+                style.Font.UnderLine = fontStyle.HasFlag(ServiceFile.FontStyleE.Underline);
+            }
+            if (!string.IsNullOrEmpty(myStyle.FontColor))
+                style.Font.Color.SetColor(System.Drawing.ColorTranslator.FromHtml(myStyle.FontColor));
+            if (!string.IsNullOrEmpty(myStyle.FillPatternType))
+                style.Fill.PatternType = (ExcelFillStyle)Enum.Parse(typeof(ServiceFile.FillPatternType), myStyle.FillPatternType, true);
+            if (!string.IsNullOrEmpty(myStyle.BackgroundColor))
+                style.Fill.BackgroundColor.SetColor(System.Drawing.ColorTranslator.FromHtml(myStyle.BackgroundColor));
+            if (!string.IsNullOrEmpty(myStyle.HorizontalAlignment))
+                style.HorizontalAlignment = (OfficeOpenXml.Style.ExcelHorizontalAlignment)Enum.Parse(typeof(ServiceFile.ExcelHorizontalAlignment), myStyle.HorizontalAlignment, true);
+        }
+
+        /// <summary>
+        /// Calls the SOE operation at jsonInput.url, with a token from the portal of its server
+        /// entry, and answers the request with the JSON that came back.
+        /// </summary>
+        public static void callQuery()
+        {
+            string parametri = jsonInput.parameters + "&f=json";
+            dominio server = ConfigClass.GetConfig().server[jsonInput.url];
+            using (System.Net.WebClient client = new System.Net.WebClient())
+            {
+                client.Encoding = Encoding.UTF8;
+                if (server != null && !string.IsNullOrEmpty(server.Portal))
+                {
+                    System.Collections.Specialized.NameValueCollection account = new System.Collections.Specialized.NameValueCollection();
+                    account.Add("username", ConfigurationManager.AppSettings["username"]);
+                    account.Add("password", ConfigurationManager.AppSettings["password"]);
+                    account.Add("f", "json");
+                    string risposta = Encoding.UTF8.GetString(client.UploadValues(server.Portal + "/sharing/rest/generateToken", account));
+                    string token = (string)Newtonsoft.Json.Linq.JObject.Parse(risposta)["token"];
+                    if (string.IsNullOrEmpty(token))
+                        throw new Exception("generateToken-->" + risposta);
+                    parametri += "&token=" + HttpUtility.UrlEncode(token);
+                }
+                client.Headers[System.Net.HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                string json = client.UploadString(jsonInput.url, parametri);
+
+                ServiceFile.mioContext.Response.ContentType = "application/json; charset=utf-8";
+                ServiceFile.mioContext.Response.Write(json);
+            }
+            ServiceFile.mioContext.ApplicationInstance.CompleteRequest();
+            ServiceFile.miocompleted = true;
+            ServiceFile.miocallback((IAsyncResult)ServiceFile.asynchMio);
+        }
+    }
 }
