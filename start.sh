@@ -7,12 +7,13 @@ cd "$(dirname "$0")"
 PORT=${PORT:-8080}
 FASTCGI_PORT=${FASTCGI_PORT:-9080}
 WEB=$PWD/web
-conf() { sed -n "s|.*$1=\"\([^\"]*\)\".*|\1|p" "$WEB/web.config" | head -1; }
 account() { sed -n "s|.*key=\"$1\" value=\"\([^\"]*\)\".*|\1|p" "$WEB/web.config"; }
-STUB=$(conf portal | sed 's|^\(http://[^/]*/\).*|\1|')
+STUB=$(sed -n 's|.*portal="\(http://[^/]*/\).*|\1|p' "$WEB/web.config" | head -1)
 RUN=$(mktemp -d)
+trap 'kill $PIDS 2>/dev/null; rm -rf "$RUN"' EXIT
+trap 'exit 0' INT TERM
 dotnet build ServiceEsri.csproj -v q -nologo
-dotnet build stubs/SoeStandIn.cs -v q -nologo
+dotnet build stubs/SoeStandIn.cs -v q -nologo -o "$RUN/stub"
 cat > "$RUN/nginx.conf" <<CONF
 daemon off;
 pid $RUN/nginx.pid;
@@ -35,10 +36,8 @@ http {
     }
 }
 CONF
-trap 'kill $(jobs -p) 2>/dev/null; rm -rf "$RUN"' EXIT
-trap 'exit 0' INT TERM
-dotnet run --no-build --file stubs/SoeStandIn.cs -- "$STUB" "$(account username)" "$(account password)" &
-fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:127.0.0.1:$FASTCGI_PORT /printlog=false &
-nginx -c "$RUN/nginx.conf" &
+"$RUN/stub/SoeStandIn" "$STUB" "$(account username)" "$(account password)" & PIDS="$!"
+fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:127.0.0.1:$FASTCGI_PORT /printlog=false & PIDS="$PIDS $!"
+nginx -c "$RUN/nginx.conf" & PIDS="$PIDS $!"
 echo "ServiceEsri at http://127.0.0.1:$PORT/handlerFile.ashx"
 wait

@@ -53,6 +53,7 @@ namespace ServiceEsri
 
                     System.IO.StreamReader stream = new System.IO.StreamReader(_context.Request.InputStream);
                     string text = stream.ReadToEnd();
+                    _context.Request.InputStream.Position = 0;
 
                     string[] formVariables = text.Split(new string[] { "&" }, StringSplitOptions.None);
 
@@ -71,7 +72,7 @@ namespace ServiceEsri
                         }
                     }
 
-                    foreach (string key in _context.Request.Params.Keys)
+                    foreach (string key in _context.Request.Params.AllKeys)
                     {
                         string[] vals = _context.Request.Params.GetValues(key);
                         foreach (string val in vals)
@@ -94,7 +95,6 @@ namespace ServiceEsri
                 {
                     _context.Response.AddHeader("Content-Type", "text/plain");
                     _context.Response.Write("Possible values for operation: download, downloadZip, upload");
-                    _context.Response.End();
 
                     _context.ApplicationInstance.CompleteRequest();
 
@@ -145,7 +145,7 @@ namespace ServiceEsri
                                         string attachmentName = nvc["fileName"].Replace(" ", "%20");
                                         _context.Response.AppendHeader("content-disposition", "attachment; filename=\"" + attachmentName + "\"");
                                         string fileContent = nvc["fileContent"];
-                                        _context.Response.AddHeader("Content-Length", fileContent.Length.ToString());
+                                        _context.Response.AddHeader("Content-Length", _context.Response.ContentEncoding.GetByteCount(_context.Server.UrlDecode(fileContent)).ToString());
                                         _context.Response.AddHeader("Cache-Control", "max-age=0");
                                         _context.Response.Write(_context.Server.UrlDecode(fileContent));
                                     }
@@ -153,7 +153,7 @@ namespace ServiceEsri
                             }
                             catch (Exception exc)
                             {
-                                ScriviSuFile(exc.Message);
+                                CallSoe.ScriviSuFile(exc.Message);
                                 _context.Response.Write("Invalid operation!\n");
                                 _context.Response.Write(exc.Message);
                             }
@@ -259,7 +259,6 @@ namespace ServiceEsri
                                 string.Format("inline"));
 
                             _context.Response.Output.Write("<!DOCTYPE html><html lang=\"en\" xmlns=\"http://www.w3.org/1999/xhtml\"><body>" +Crypto.Encrypt(nvc["valore"],  chiave) +"</body></html>");
-                            _context.Response.End();
 
                             _context.ApplicationInstance.CompleteRequest();
                             _completed = true;
@@ -274,7 +273,6 @@ namespace ServiceEsri
                             
                                                  
                             _context.Response.Output.Write("<!DOCTYPE html><html lang=\"en\" xmlns=\"http://www.w3.org/1999/xhtml\"><body>" + Crypto.RandomString(20) + "</body></html>");
-                            _context.Response.End();
 
                             _context.ApplicationInstance.CompleteRequest();
                             _completed = true;
@@ -291,7 +289,6 @@ namespace ServiceEsri
 
                             _context.Response.Output.Write("<!DOCTYPE html><html lang=\"en\" xmlns=\"http://www.w3.org/1999/xhtml\"><body>" + Crypto.Decrypt(nvc["valore"],
                                chiave) + "</body></html>");
-                            _context.Response.End();
 
                             _context.ApplicationInstance.CompleteRequest();
                             _completed = true;
@@ -302,7 +299,7 @@ namespace ServiceEsri
                             CallSoe.JsonInput ji = new CallSoe.JsonInput();
                             try
                             {
-                                ScriviSuFile("JSON-->" + nvc["jData"]);
+                                CallSoe.ScriviSuFile("JSON-->" + nvc["jData"]);
 
                                 var chld = nvc["jData"].Replace("\r\n", "");
                                 CallSoe.gestioneErrori.isError = false;
@@ -312,6 +309,7 @@ namespace ServiceEsri
 
                                 ji = Newtonsoft.Json.JsonConvert.DeserializeObject<CallSoe.JsonInput>(chld);
 
+                                ServiceFile.FilesToZip ftz = null;
                                 if (ji == null)
                                 {
 
@@ -323,15 +321,39 @@ namespace ServiceEsri
                                 }
                                 else
                                 {
-                                    ScriviSuFile("Serializzazione OK");
-                                    ServiceFile.FilesToZip ftz = CallSoe.CreateSheetFromDati(ji.files[0].objData,
+                                    CallSoe.ScriviSuFile("Serializzazione OK");
+                                    ftz = CallSoe.CreateSheetFromDati(ji.files[0].objData,
                                         ji.files[0].nameFile, ji.isCSV, ji.files[0].nameFile);
+                                }
 
 
-                                    _context.Response.Clear();
+                                _context.Response.Clear();
 
-                                    if (CallSoe.gestioneErrori.isError)
+                                if (CallSoe.gestioneErrori.isError)
+                                {
+                                    _context.Response.ContentType = "text/html; charset=utf-8";
+                                    _context.Response.AddHeader("content-disposition", "inline");
+                                    _context.Response.Output.Write("<!DOCTYPE html><html lang=\"en\" xmlns=\"http://www.w3.org/1999/xhtml\"><body> <script>"
+                                        + "window.returnError = function () {return " + Newtonsoft.Json.JsonConvert.SerializeObject(CallSoe.gestioneErrori) + "; } </script>"
+                                        + "</body></html>");
+                                }
+                                else
+                                {
+                                    if (ji.directDownload.Equals("1"))
                                     {
+                                        if (ji.nameZip.Equals(""))
+                                        {
+                                            CallSoe.gestioneErrori.nomeFile = CallSoe.saveFile(ftz.contenutoByte, ftz.fileName);
+                                        }
+                                        else
+                                        {
+                                            ServiceFile.filesArrived zipArchive = new ServiceFile.filesArrived();
+                                            zipArchive.files = new List<ServiceFile.FilesToZip>();
+                                            zipArchive.files.Add(ftz);
+                                            zipArchive.fileZipName = ji.nameZip + ".zip";
+                                            CallSoe.gestioneErrori.nomeFile = CallSoe.saveFile(CallSoe.archive(zipArchive), ji.nameZip + ".zip");
+                                        }
+
                                         _context.Response.ContentType = "text/html; charset=utf-8";
                                         _context.Response.AddHeader("content-disposition", "inline");
                                         _context.Response.Output.Write("<!DOCTYPE html><html lang=\"en\" xmlns=\"http://www.w3.org/1999/xhtml\"><body> <script>"
@@ -340,65 +362,39 @@ namespace ServiceEsri
                                     }
                                     else
                                     {
-                                        if (ji.directDownload.Equals("1"))
+                                        if (ji.nameZip.Equals(""))
                                         {
-                                            if (ji.nameZip.Equals(""))
-                                            {
-                                                CallSoe.gestioneErrori.nomeFile = CallSoe.saveFile(ftz.contenutoByte, ftz.fileName);
-                                            }
-                                            else
-                                            {
-                                                ServiceFile.filesArrived zipArchive = new ServiceFile.filesArrived();
-                                                zipArchive.files = new List<ServiceFile.FilesToZip>();
-                                                zipArchive.files.Add(ftz);
-                                                zipArchive.fileZipName = ji.nameZip + ".zip";
-                                                CallSoe.gestioneErrori.nomeFile = CallSoe.saveFile(CallSoe.archive(zipArchive), ji.nameZip + ".zip");
-                                            }
-
-                                            _context.Response.ContentType = "text/html; charset=utf-8";
-                                            _context.Response.AddHeader("content-disposition", "inline");
-                                            _context.Response.Output.Write("<!DOCTYPE html><html lang=\"en\" xmlns=\"http://www.w3.org/1999/xhtml\"><body> <script>"
-                                                + "window.returnError = function () {return " + Newtonsoft.Json.JsonConvert.SerializeObject(CallSoe.gestioneErrori) + "; } </script>"
-                                                + "</body></html>");
+                                            _context.Response.ContentType = "application/zip";
+                                            _context.Response.AddHeader("content-disposition",
+                                                "attachment;  filename=" + (ji == null ? "null" : ftz.fileName));
+                                            _context.Response.BinaryWrite(ftz.contenutoByte);
                                         }
                                         else
                                         {
-                                            if (ji.nameZip.Equals(""))
-                                            {
-                                                _context.Response.ContentType = "application/zip";
-                                                _context.Response.AddHeader("content-disposition",
-                                                    "attachment;  filename=" + (ji == null ? "null" : ftz.fileName));
-                                                _context.Response.BinaryWrite(ftz.contenutoByte);
-                                            }
-                                            else
-                                            {
-                                                ServiceFile.filesArrived zipArchive = new ServiceFile.filesArrived();
-                                                zipArchive.files = new List<ServiceFile.FilesToZip>();
-                                                zipArchive.files.Add(ftz);
-                                                zipArchive.fileZipName = ji.nameZip + ".zip";
+                                            ServiceFile.filesArrived zipArchive = new ServiceFile.filesArrived();
+                                            zipArchive.files = new List<ServiceFile.FilesToZip>();
+                                            zipArchive.files.Add(ftz);
+                                            zipArchive.fileZipName = ji.nameZip + ".zip";
 
-                                                _context.Response.ContentType = "application/zip";
-                                                _context.Response.AddHeader("content-disposition",
-                                                    "attachment;  filename=" + (ji == null ? "null" : ji.nameZip) + ".zip");
-                                                _context.Response.BinaryWrite(CallSoe.archive(zipArchive));
-                                            }
+                                            _context.Response.ContentType = "application/zip";
+                                            _context.Response.AddHeader("content-disposition",
+                                                "attachment;  filename=" + (ji == null ? "null" : ji.nameZip) + ".zip");
+                                            _context.Response.BinaryWrite(CallSoe.archive(zipArchive));
                                         }
                                     }
-                                    _context.Response.End();
-                                                                   
-                                    _context.ApplicationInstance.CompleteRequest();
-                                    ServiceFile.miocompleted = true;
-                                    ServiceFile.miocallback((AsynchOperation)ServiceFile.asynchMio);
                                 }
+                                                                   
+                                _context.ApplicationInstance.CompleteRequest();
+                                ServiceFile.miocompleted = true;
+                                ServiceFile.miocallback((AsynchOperation)ServiceFile.asynchMio);
                             }
                             catch (Exception exce)
                             {
                                 CallSoe.gestioneErrori.isError = true;
                                 CallSoe.gestioneErrori.errMessage = exce.Message + "-->" + exce.StackTrace;
-                                ScriviSuFile(exce.Message + "-->" + exce.StackTrace);
+                                CallSoe.ScriviSuFile(exce.Message + "-->" + exce.StackTrace);
                                 CallSoe.gestioneErrori.errNumber = "na";
 
-                                _context.Response.End();
 
                                 _context.ApplicationInstance.CompleteRequest();
 
@@ -411,7 +407,7 @@ namespace ServiceEsri
                             CallSoe.JsonInput jiq = new CallSoe.JsonInput();
                             try
                             {
-                                ScriviSuFile("JSON-->" + nvc["jData"]);
+                                CallSoe.ScriviSuFile("JSON-->" + nvc["jData"]);
 
                                 var chld = nvc["jData"].Replace("\r\n", "");
                                 CallSoe.gestioneErrori.isError = false;
@@ -427,10 +423,14 @@ namespace ServiceEsri
                                     CallSoe.gestioneErrori.isError = true;
                                     CallSoe.gestioneErrori.errMessage = "Serializzazione non riuscita-->" + chld;                                   
                                     CallSoe.gestioneErrori.errNumber = "na";
+
+                                    _context.ApplicationInstance.CompleteRequest();
+                                    _completed = true;
+                                    _callback(this);
                                 }
                                 else
                                 {
-                                    ScriviSuFile("Serializzazione OK");
+                                    CallSoe.ScriviSuFile("Serializzazione OK");
                                     CallSoe.jsonInput = jiq;
                                     CallSoe.callQuery();
                                 }
@@ -439,10 +439,9 @@ namespace ServiceEsri
                             {
                                 CallSoe.gestioneErrori.isError = true;
                                 CallSoe.gestioneErrori.errMessage = exce.Message + "-->" + exce.StackTrace;
-                                ScriviSuFile(exce.Message + "-->" + exce.StackTrace);
+                                CallSoe.ScriviSuFile(exce.Message + "-->" + exce.StackTrace);
                                 CallSoe.gestioneErrori.errNumber = "na";
 
-                                _context.Response.End();
                                 _context.ApplicationInstance.CompleteRequest();
 
                                 _completed = true;
@@ -458,8 +457,6 @@ namespace ServiceEsri
                             _context.Response.AddHeader("content-disposition", "inline");
                             _context.Response.Write("Invalid operation!\n");
                             _context.Response.Write("Possible values for operation: infoutente, insegne, gruppi, campagne, settori, prodotti, trackterminaligiorni, tracksettorigiorniterminali, statoterminali");
-                            _context.Response.End();
-                            _context.Response.End();
 
                             _context.ApplicationInstance.CompleteRequest();
                             _completed = true;
@@ -502,6 +499,7 @@ namespace ServiceEsri
             {
                 if (!string.IsNullOrEmpty(nvc["numeroTotale"]))
                     numberOfSingleFiles = int.Parse(nvc["numeroTotale"]);
+                arrivedFile.files = new List<ServiceFile.FilesToZip>();
 
                 for (int i = 0; i < numberOfSingleFiles; i++)
                 {

@@ -625,9 +625,10 @@ public class Crypto
                         {
                             if (!ExcelCellBase.IsValidAddress(range.index))
                                 throw new ArgumentException("Indice non valido-->" + range.index);
-                            ws.Cells[range.index].Merge = true;
-                            ws.Cells[range.index].Value = range.value;
-                            applicaStile(ws.Cells[range.index].Style, range.myStyle);
+                            ExcelRange celle = ws.Cells[range.index];
+                            celle.Merge = true;
+                            ws.Cells[celle.Start.Row, celle.Start.Column].Value = range.value;
+                            applicaStile(celle.Style, range.myStyle);
                         }
                     }
                 }

@@ -1,7 +1,7 @@
 // Stand-in for the ArcGIS Server side that the query operation calls: not the real server, a
 // small HttpListener on 127.0.0.1 that gives tokens for one account and answers as a Server
 // Object Extension operation would.
-// Start: dotnet run stubs/SoeStandIn.cs -- <prefix, e.g. http://127.0.0.1:8091/> <username> <password>
+// Start: dotnet run --file stubs/SoeStandIn.cs -- <prefix, e.g. http://127.0.0.1:8091/> <username> <password>
 // <prefix>.../sharing/rest/generateToken: username, password -> {"token": ...}, a fresh random
 //   token for the account given at start, an error JSON for any other.
 // any other path: the SOE operation; with a token that it gave, a JSON object of the parameters
