@@ -663,13 +663,20 @@ public class Crypto
                 style.Font.UnderLine = fontStyle.HasFlag(ServiceFile.FontStyleE.Underline);
             }
             if (!string.IsNullOrEmpty(myStyle.FontColor))
-                style.Font.Color.SetColor(System.Drawing.ColorTranslator.FromHtml(myStyle.FontColor));
+                style.Font.Color.SetColor(colore(myStyle.FontColor));
             if (!string.IsNullOrEmpty(myStyle.FillPatternType))
                 style.Fill.PatternType = (ExcelFillStyle)Enum.Parse(typeof(ServiceFile.FillPatternType), myStyle.FillPatternType, true);
             if (!string.IsNullOrEmpty(myStyle.BackgroundColor))
-                style.Fill.BackgroundColor.SetColor(System.Drawing.ColorTranslator.FromHtml(myStyle.BackgroundColor));
+                style.Fill.BackgroundColor.SetColor(colore(myStyle.BackgroundColor));
             if (!string.IsNullOrEmpty(myStyle.HorizontalAlignment))
                 style.HorizontalAlignment = (OfficeOpenXml.Style.ExcelHorizontalAlignment)Enum.Parse(typeof(ServiceFile.ExcelHorizontalAlignment), myStyle.HorizontalAlignment, true);
+        }
+
+        private static System.Drawing.Color colore(string rgb)
+        {
+            if (!System.Text.RegularExpressions.Regex.IsMatch(rgb, "^#[0-9A-Fa-f]{6}$"))
+                throw new FormatException("Colore non valido-->" + rgb);
+            return System.Drawing.ColorTranslator.FromHtml(rgb);
         }
 
         /// <summary>
