@@ -38,7 +38,9 @@ namespace ServiceEsri
 
         public void StartAsyncWork()
         {
-            ThreadPool.QueueUserWorkItem(new WaitCallback(StartAsyncTask), null);
+            // on the request thread: Mono's HttpApplication loses a callback that a worker thread
+            // calls while BeginProcessRequest is returning, and the request then never completes
+            StartAsyncTask(null);
         }
 
         private void StartAsyncTask(Object workItemState)

@@ -373,8 +373,8 @@ public class Crypto
             // The request is handed off to AsynchOperation, and its IAsyncResult is what ASP.NET
             // waits on before calling EndProcessRequest.
             AsynchOperation asynch = new AsynchOperation(cb, context, extraData);
-            asynch.StartAsyncWork();
             asynchMio = asynch;
+            asynch.StartAsyncWork();
             return asynch;
         }
         public void EndProcessRequest(IAsyncResult result)
