@@ -610,9 +610,10 @@ public class Crypto
                 foreach (ServiceFile.singleSheet sheet in objData.tab)
                 {
                     ExcelWorksheet ws = package.Workbook.Worksheets.Add(sheet.tabName);
-                    for (int i = 0; i < (sheet.rows ?? new List<ServiceFile.singleRow>()).Count; i++)
+                    List<ServiceFile.singleRow> rows = sheet.rows ?? new List<ServiceFile.singleRow>();
+                    for (int i = 0; i < rows.Count; i++)
                     {
-                        ServiceFile.singleRow row = sheet.rows[i];
+                        ServiceFile.singleRow row = rows[i];
                         applicaStile(ws.Row(i + 1).Style, row.myStyle);
                         foreach (ServiceFile.singleCell cell in row.cells ?? new List<ServiceFile.singleCell>())
                         {
