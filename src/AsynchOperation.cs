@@ -227,8 +227,8 @@ namespace ServiceEsri
                             if (!string.IsNullOrEmpty(op))
                                 contentResponse += "\nReceived upload_option with value " + op;
                             // explicit callback set by user (will use onComplete option
-                            // if not set)
-                            if (!string.IsNullOrEmpty(callback))
+                            // if not set, or not a function name)
+                            if (!string.IsNullOrEmpty(callback) && System.Text.RegularExpressions.Regex.IsMatch(callback, @"^[\w$]+(\.[\w$]+)*$"))
                             {
                                 _context.Response.ContentType = "text/html; charset=utf-8";
                                 contentResponse = HttpUtility.JavaScriptStringEncode(contentResponse);
@@ -237,7 +237,7 @@ namespace ServiceEsri
                                 // We need to wrap the response in a script that calls an external
                                 // method to avoid security errors relating to tampering with the dom
                                 _context.Response.Write("<!DOCTYPE html><html><head></head><body><script type=\"text/javascript\">try{window.top." + callback
-                                    + "(\"" + contentResponse + "\", \"" + saveAsName.Replace("\\", "\\\\") + "\")}"
+                                    + "(\"" + contentResponse + "\", \"" + HttpUtility.JavaScriptStringEncode(saveAsName) + "\")}"
                                     + "catch(e){}</script></body></html>"
                                     );
                             }
@@ -260,7 +260,7 @@ namespace ServiceEsri
                             _context.Response.AddHeader("content-disposition", 
                                 string.Format("inline"));
 
-                            _context.Response.Output.Write("<!DOCTYPE html><html lang=\"en\" xmlns=\"http://www.w3.org/1999/xhtml\"><body>" +Crypto.Encrypt(nvc["valore"],  chiave) +"</body></html>");
+                            _context.Response.Output.Write("<!DOCTYPE html><html lang=\"en\" xmlns=\"http://www.w3.org/1999/xhtml\"><body>" +Crypto.Decrypt(nvc["valore"],  chiave) +"</body></html>");
 
                             _context.ApplicationInstance.CompleteRequest();
                             _completed = true;
@@ -289,7 +289,7 @@ namespace ServiceEsri
 
                         
 
-                            _context.Response.Output.Write("<!DOCTYPE html><html lang=\"en\" xmlns=\"http://www.w3.org/1999/xhtml\"><body>" + Crypto.Decrypt(nvc["valore"],
+                            _context.Response.Output.Write("<!DOCTYPE html><html lang=\"en\" xmlns=\"http://www.w3.org/1999/xhtml\"><body>" + Crypto.Encrypt(nvc["valore"],
                                chiave) + "</body></html>");
 
                             _context.ApplicationInstance.CompleteRequest();

@@ -258,10 +258,9 @@ public class Crypto
 
 
         /// <summary>
-        /// The sheet is written as a semicolon-separated ASCII file under CallSoe.percorsoSalva,
-        /// and then that file is read back and returned as bytes. Characters outside ASCII are
-        /// written as '?'. Worksheet.Dimension is null on an empty sheet, so this method needs at
-        /// least one cell.
+        /// The sheet is written as a semicolon-separated UTF-8 file under CallSoe.percorsoSalva,
+        /// and then that file is read back and returned as bytes. Worksheet.Dimension is null on
+        /// an empty sheet, so this method needs at least one cell.
         /// </summary>
         public static byte[] Process(ExcelWorksheet worksheet, string nomeFile)
         {
@@ -274,7 +273,7 @@ public class Crypto
 
             int currentRowNum = 1;
             var fileName = CallSoe.percorsoSalva + CallSoe.getValidFile(nomeFile);
-            using (StreamWriter sw = new StreamWriter(fileName, false, Encoding.ASCII))
+            using (StreamWriter sw = new StreamWriter(fileName, false, new UTF8Encoding(false)))
             {
                 while (currentRowNum <= rowNumberMax)
                 {
@@ -292,8 +291,7 @@ public class Crypto
        
         private static void WriteRecordToFile(List<string> record, StreamWriter sw, int rowNumber, int totalRowCount)
         {
-            // Values are wrapped in double quotes in AddCellValue but embedded quotes or
-            // semicolons are not escaped, so such values will break column splitting.
+            // Values are wrapped in double quotes in AddCellValue, with embedded quotes doubled.
             var r = ToDelimitedStringL(record,";");
             if (rowNumber == totalRowCount)
                 sw.Write(r);
@@ -323,21 +321,21 @@ public class Crypto
 
         private static void AddCellValue(string s, List<string> record)
         {
-            record.Add(string.Format("{0}{1}{0}", "\"",s));
+            record.Add(string.Format("{0}{1}{0}", "\"",s.Replace("\"", "\"\"")));
         }
 
     }
 
     /// <summary>
-    /// Request state is kept in static fields, so every handler instance and every concurrent
-    /// request shares it; with IsReusable true, the latest request overwrites earlier ones.
+    /// Request state is kept in thread-static fields: a request runs on the thread that calls
+    /// BeginProcessRequest, so concurrent requests each keep their own.
     /// </summary>
     public class ServiceFile : IHttpAsyncHandler
     {
-        public static HttpContext mioContext;
-        public static bool miocompleted;
-        public static AsyncCallback miocallback;
-        public static object asynchMio;
+        [ThreadStatic] public static HttpContext mioContext;
+        [ThreadStatic] public static bool miocompleted;
+        [ThreadStatic] public static AsyncCallback miocallback;
+        [ThreadStatic] public static object asynchMio;
 
         /// <summary>
         /// These values line up with the EPPlus enum of the same name, but this nested type hides
@@ -529,8 +527,9 @@ public class Crypto
         }
 
         private static readonly object lockLog = new object();
-        public static ErroreCorrente gestioneErrori = new ErroreCorrente();
-        public static JsonInput jsonInput;
+        [ThreadStatic] private static ErroreCorrente erroreCorrente;
+        public static ErroreCorrente gestioneErrori { get { return erroreCorrente ?? (erroreCorrente = new ErroreCorrente()); } }
+        [ThreadStatic] public static JsonInput jsonInput;
 
         /// <summary>
         /// The folder from the appSettings key percorsoSalva; a relative path is taken from the

@@ -83,6 +83,7 @@ namespace ServiceEsri.Tests
         {
             Assert.Equal("riga \"uno\"\n\nReceived upload_option with value x", Upload("operation", "upload", "upload_option", "x"));
             Assert.Contains("window.top.fatto(\"riga \\\"uno\\\"\\n\", \"dati.txt\")", Upload("operation", "upload", "fd-callback", "fatto"));
+            Assert.Equal("riga \"uno\"\n", Upload("operation", "upload", "fd-callback", "fatto()"));
         }
 
         [Fact]
@@ -92,15 +93,19 @@ namespace ServiceEsri.Tests
             raw.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             raw.Headers.Add("X-File-Name", "grezzo.txt");
             Assert.Equal("contenuto grezzo", s.Client.PostAsync(s.Url + "?operation=upload", raw).Result.Content.ReadAsStringAsync().Result);
+            raw.Headers.Remove("X-File-Name");
+            raw.Headers.Add("X-File-Name", "grezzo%20%22uno%22.txt");
+            Assert.Contains("window.top.fatto(\"contenuto grezzo\", \"grezzo \\\"uno\\\".txt\")",
+                s.Client.PostAsync(s.Url + "?operation=upload&fd-callback=fatto", raw).Result.Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
-        public void DecryptThenEncGiveTheTextBack()
+        public void EncThenDecryptGiveTheTextBack()
         {
-            var cifrato = Body(s.PostText("operation", "decrypt", "valore", "testo è segreto"));
+            var cifrato = Body(s.PostText("operation", "enc", "valore", "testo è segreto"));
             Assert.NotEqual("", cifrato);
-            Assert.Equal("testo è segreto", Body(s.PostText("operation", "enc", "valore", cifrato)));
-            Assert.Equal("", Body(s.PostText("operation", "enc", "valore", "non cifrato")));
+            Assert.Equal("testo è segreto", Body(s.PostText("operation", "decrypt", "valore", cifrato)));
+            Assert.Equal("", Body(s.PostText("operation", "decrypt", "valore", "non cifrato")));
         }
 
         [Fact]
@@ -124,8 +129,8 @@ namespace ServiceEsri.Tests
             Assert.Contains("<font><b /><sz val=\"11\" /><color rgb=\"FFFF0000\"", stili);
             Assert.Contains("<patternFill patternType=\"solid\"><fgColor rgb=\"FF00FF00\"", stili);
 
-            Assert.Equal("\"Nome\";\"\"\n\"\";\"Valore\"\n\"Totale\";\"\"", s.PostText("operation", "excelfromdata",
-                "jData", Report.Replace("'isCSV':false", "'isCSV':true").Replace("\"", "")).Replace("\r", ""));
+            Assert.Equal("\"Città\";\"\"\n\"\";\"Valore\"\n\"Totale\";\"\"", s.PostText("operation", "excelfromdata",
+                "jData", Report.Replace("'isCSV':false", "'isCSV':true").Replace("Nome", "Città")).Replace("\r", ""));
 
             var zip = s.Post("operation", "excelfromdata", "jData", Report.Replace("'nameZip':''", "'nameZip':'archivio'"));
             Assert.Equal("archivio.zip", zip.Content.Headers.ContentDisposition.FileName);
@@ -168,6 +173,17 @@ namespace ServiceEsri.Tests
         {
             var json = s.PostText("operation", "query", "jData", "{'url':'" + SoeUrl() + "','parameters':'where=COD%3D12&outFields=*'}");
             Assert.Equal("{\"where\":\"COD=12\",\"outFields\":\"*\",\"f\":\"json\"}", json);
+        }
+
+        [Fact]
+        public void ConcurrentQueriesAndSheetsEachGetTheirOwnAnswer()
+        {
+            var risposte = Enumerable.Range(1, 16).AsParallel().AsOrdered().WithDegreeOfParallelism(16).Select(i => i % 2 == 0
+                ? s.PostText("operation", "query", "jData", "{'url':'" + SoeUrl() + "','parameters':'n=" + i + "'}")
+                : s.PostText("operation", "excelfromdata", "jData", Report.Replace("'#FF0000'", i % 4 == 1 ? "'rosso'" : "'#FF0000'")
+                    .Replace("report.xlsx", "r" + i + ".xlsx").Replace("'directDownload':'0'", "'directDownload':'1'"))).ToArray();
+            for (int i = 1; i <= 16; i++)
+                Assert.Matches(i % 2 == 0 ? "^{\"n\":\"" + i + "\"," : i % 4 == 1 ? "\"isError\":true,\"errMessage\":\"Colore non valido" : "\"isError\":false,.*_r" + i + ".xlsx\"", risposte[i - 1]);
         }
 
         [Fact]
