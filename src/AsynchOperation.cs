@@ -68,9 +68,8 @@ namespace ServiceEsri
 
                             CallSoe.ScriviSuFile("nvc[" + formSingleVar[0] + "] = " + HttpUtility.UrlDecode(formSingleVar[1]));
                         }
-                        catch (Exception eee)
+                        catch (Exception)
                         {
-                            Exception se = eee;
                         }
                     }
 
@@ -515,8 +514,7 @@ namespace ServiceEsri
             }
             _context.Response.AppendHeader("content-disposition", "attachment; filename=\"" + arrivedFile.fileZipName + "\"");
 
-            byte[] data = CallSoe.archive(arrivedFile);
-            return data;
+            return CallSoe.archive(arrivedFile);
 
         }
 

@@ -285,8 +285,7 @@ public class Crypto
                     currentRowNum++;
                 }
             }
-            var a = File.ReadAllBytes(fileName);
-            return a;
+            return File.ReadAllBytes(fileName);
         }
        
         private static void WriteRecordToFile(List<string> record, StreamWriter sw, int rowNumber, int totalRowCount)
